@@ -1,15 +1,24 @@
-/* Stand-in for the Windows calls that DesktopCapture makes, so that it runs under Mono on Linux;
-   it is not Windows. user32/kernel32 desktop calls: the desktop is the X display named by
-   DISPLAY, each X screen a monitor, and a display wake resets the screen saver.
-   dllmap.config points Mono here. */
+/* Stand-in for the Windows calls that DesktopCapture and TransferFolderTool make, so that both
+   run under Mono on Linux; it is not Windows. user32/kernel32 desktop calls: the desktop is the
+   X display named by DISPLAY, each X screen a monitor, and a display wake resets the screen
+   saver. kernel32/advapi32 file calls: a handle is a file descriptor opened without following a
+   final link, and a DACL set on a file is recorded, as a self-relative security descriptor, in
+   its extended attribute user.security. dllmap.config points Mono here. */
 #define _GNU_SOURCE
 #include <X11/Xlib.h>
+#include <errno.h>
+#include <fcntl.h>
+#include <iconv.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <string.h>
+#include <sys/stat.h>
+#include <sys/xattr.h>
 
 typedef struct { int left, top, right, bottom; } RECT;
 typedef struct { int size; RECT monitor, work; unsigned flags; } MONITORINFO;
 typedef int (*MONITORENUMPROC)(void *monitor, void *dc, RECT *bounds, intptr_t data);
+typedef struct { unsigned attributes, times[6], volume, sizeHigh, sizeLow, links, indexHigh, indexLow; } FILEINFO;
 
 static Display *shared(void) {
   static Display *display;
@@ -78,4 +87,75 @@ int PostMessage(void *window, unsigned message, intptr_t command, intptr_t value
   if (message != 0x112 || command != 0xf170 || value != -1) return 0;
   wake();
   return 1;
+}
+
+static unsigned win32_error(int code) {
+  switch (code) {
+  case ENOENT: return 2;
+  case ENOTDIR: return 3;
+  case EACCES: case EPERM: return 5;
+  case ENAMETOOLONG: return 206;
+  case ENOTSUP: return 50;
+  default: return 31;
+  }
+}
+
+intptr_t CreateFile(const uint16_t *name, unsigned access, unsigned share, void *security,
+                    unsigned creation, unsigned flags, void *template) {
+  char path[4096], *in = (char *)name, *out = path;
+  size_t length = 0, left = sizeof path - 1;
+  while (name[length]) length++;
+  length *= 2;
+  iconv_t utf8 = iconv_open("UTF-8", "UTF-16LE");
+  size_t converted = iconv(utf8, &in, &length, &out, &left);
+  iconv_close(utf8);
+  if (converted == (size_t)-1) { errno = 123; return -1; }
+  *out = 0;
+  int fd = open(path, O_PATH | O_NOFOLLOW | O_CLOEXEC);
+  /* Mono reads errno as the last Win32 error. */
+  if (fd < 0) errno = win32_error(errno);
+  return fd;
+}
+
+int GetFileInformationByHandle(intptr_t handle, FILEINFO *info) {
+  struct stat status;
+  if (fstat((int)handle, &status)) { errno = 6; return 0; }
+  memset(info, 0, sizeof *info);
+  info->attributes = S_ISDIR(status.st_mode) ? 0x10 : S_ISLNK(status.st_mode) ? 0x400 : 0x80;
+  info->volume = status.st_dev;
+  info->sizeHigh = (uint64_t)status.st_size >> 32;
+  info->sizeLow = status.st_size;
+  info->links = status.st_nlink;
+  info->indexHigh = (uint64_t)status.st_ino >> 32;
+  info->indexLow = status.st_ino;
+  return 1;
+}
+
+int GetSecurityDescriptorDacl(const unsigned char *descriptor, int *present, const unsigned char **acl, int *defaulted) {
+  uint16_t control;
+  uint32_t offset;
+  memcpy(&control, descriptor + 2, 2);
+  memcpy(&offset, descriptor + 16, 4);
+  if (descriptor[0] != 1 || !(control & 0x8000)) { errno = 1338; return 0; }
+  *present = (control & 4) != 0;
+  *acl = *present && offset ? descriptor + offset : NULL;
+  *defaulted = (control & 8) != 0;
+  return 1;
+}
+
+unsigned SetSecurityInfo(intptr_t handle, int type, unsigned information, void *owner, void *group,
+                         const unsigned char *dacl, void *sacl) {
+  uint16_t size, control = 0x8000 | 4 | (information & 0x80000000 ? 0x1000 : 0);
+  uint32_t offset = 20;
+  if (type != 1 || !(information & 4) || !dacl) return 87;
+  memcpy(&size, dacl + 2, 2);
+  unsigned char record[20 + size];
+  memset(record, 0, 20);
+  record[0] = 1;
+  memcpy(record + 2, &control, 2);
+  memcpy(record + 16, &offset, 4);
+  memcpy(record + 20, dacl, size);
+  char path[32];
+  snprintf(path, sizeof path, "/proc/self/fd/%d", (int)handle);
+  return setxattr(path, "user.security", record, sizeof record, 0) ? win32_error(errno) : 0;
 }
