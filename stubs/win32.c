@@ -122,12 +122,7 @@ int GetFileInformationByHandle(intptr_t handle, FILEINFO *info) {
   if (fstat((int)handle, &status)) { errno = 6; return 0; }
   memset(info, 0, sizeof *info);
   info->attributes = S_ISDIR(status.st_mode) ? 0x10 : S_ISLNK(status.st_mode) ? 0x400 : 0x80;
-  info->volume = status.st_dev;
-  info->sizeHigh = (uint64_t)status.st_size >> 32;
-  info->sizeLow = status.st_size;
   info->links = status.st_nlink;
-  info->indexHigh = (uint64_t)status.st_ino >> 32;
-  info->indexLow = status.st_ino;
   return 1;
 }
 
