@@ -2,7 +2,7 @@
 # Builds both programs and the Windows stand-in (stubs/) into out/.
 set -e
 cd "$(dirname "$0")"
-for project in 001_part/TransferFolderTool.csproj 002_part/DesktopCapture.csproj; do
+for project in TransferFolderTool/TransferFolderTool.csproj DesktopCapture/DesktopCapture.csproj; do
   dotnet build -nologo -v q "$project" -o out
 done
 gcc -shared -fPIC -O2 -Wall -o out/libwin32stub.so stubs/win32.c -lX11
