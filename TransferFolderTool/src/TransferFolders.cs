@@ -5,23 +5,22 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
-using SafeHandle = Microsoft.Win32.SafeHandles.SafeFileHandle;
 
 internal static class TransferFolders {
   internal const string Root = @"C:\Screen2Screen-Transfers";
   internal const string StageName = ".s2s-staging";
   [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-  private static extern SafeHandle CreateFile(string name, uint access, uint share, IntPtr security, uint creation, uint flags, IntPtr template);
+  private static extern SafeFileHandle CreateFile(string name, uint access, uint share, IntPtr security, uint creation, uint flags, IntPtr template);
   [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
   private static extern bool CreateDirectory(string path, ref Attributes attributes);
   [DllImport("kernel32.dll")] private static extern IntPtr LocalFree(IntPtr value);
-  [DllImport("advapi32.dll")] private static extern uint GetSecurityInfo(SafeHandle handle, int type, uint information, out IntPtr owner, out IntPtr group, out IntPtr dacl, out IntPtr sacl, out IntPtr descriptor);
-  [DllImport("kernel32.dll", SetLastError = true)] private static extern bool GetFileInformationByHandle(SafeHandle handle, out Info info);
+  [DllImport("advapi32.dll")] private static extern uint GetSecurityInfo(SafeFileHandle handle, int type, uint information, out IntPtr owner, out IntPtr group, out IntPtr dacl, out IntPtr sacl, out IntPtr descriptor);
+  [DllImport("kernel32.dll", SetLastError = true)] private static extern bool GetFileInformationByHandle(SafeFileHandle handle, out Info info);
   [DllImport("advapi32.dll", SetLastError = true)] private static extern bool GetSecurityDescriptorDacl(IntPtr descriptor, out bool present, out IntPtr acl, out bool defaulted);
   [DllImport("advapi32.dll", SetLastError = true)] private static extern bool GetSecurityDescriptorOwner(IntPtr descriptor, out IntPtr owner, out bool defaulted);
-  [DllImport("advapi32.dll")] private static extern uint SetSecurityInfo(SafeHandle handle, int type, uint information, IntPtr owner, IntPtr group, IntPtr dacl, IntPtr sacl);
+  [DllImport("advapi32.dll")] private static extern uint SetSecurityInfo(SafeFileHandle handle, int type, uint information, IntPtr owner, IntPtr group, IntPtr dacl, IntPtr sacl);
 
-  private static SafeHandle Open(string path, bool directory, bool inspect = false) {
+  private static SafeFileHandle Open(string path, bool directory, bool inspect = false) {
     var shared = inspect ? 7U : 3U;
     var access = inspect ? 0x20000U | 0x80U : 0x02000000U;
     var handle = CreateFile(path, access, shared, IntPtr.Zero, 3, 0x00200000U | (directory ? 0x02000000U : 0), IntPtr.Zero);
@@ -33,7 +32,7 @@ internal static class TransferFolders {
     }
     return handle;
   }
-  private static void Apply(SafeHandle handle, FileSystemSecurity security, bool owner) {
+  private static void Apply(SafeFileHandle handle, FileSystemSecurity security, bool owner) {
     var binary = security.GetSecurityDescriptorBinaryForm();
     var pin = GCHandle.Alloc(binary, GCHandleType.Pinned);
     try {
@@ -76,7 +75,7 @@ internal static class TransferFolders {
         throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
     } finally { pin.Free(); }
   }
-  private static void CheckOwner(SafeHandle handle, SecurityIdentifier expected) {
+  private static void CheckOwner(SafeFileHandle handle, SecurityIdentifier expected) {
     IntPtr owner, group, dacl, sacl, descriptor;
     uint result = GetSecurityInfo(handle, 1, 1, out owner, out group, out dacl, out sacl, out descriptor);
     if (result != 0) throw new System.ComponentModel.Win32Exception((int)result);
@@ -89,7 +88,7 @@ internal static class TransferFolders {
   internal static Lease Ensure() { return EnsureAt(Root, AdminSid); }
   private static Lease EnsureAt(string root, SecurityIdentifier owner) {
     CreatePrivate(root, owner);
-    SafeHandle rootHandle = null, stageHandle = null;
+    SafeFileHandle rootHandle = null, stageHandle = null;
     try {
       rootHandle = Open(root, true);
       CheckOwner(rootHandle, owner);
@@ -160,8 +159,8 @@ internal static class TransferFolders {
     Console.WriteLine("Transfer folder ACL self-test passed: Everyone access, protected staging and constrained publish; production folder untouched.");
   }
   internal sealed class Lease : IDisposable {
-    private SafeHandle root, stage;
-    internal Lease(SafeHandle r, SafeHandle s) { root = r; stage = s; }
+    private SafeFileHandle root, stage;
+    internal Lease(SafeFileHandle r, SafeFileHandle s) { root = r; stage = s; }
     public void Dispose() { if (stage != null) stage.Dispose(); if (root != null) root.Dispose(); stage = root = null; }
   }
   private static readonly SecurityIdentifier SystemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
