@@ -167,7 +167,7 @@ class DesktopCapture
 				stdout.Write(ms.GetBuffer(), 0, (int)ms.Length);
 				stdout.Flush();
 				wakeRecovered = true;
-				int elapsed = (int)unchecked((uint)(Environment.TickCount - start));
+				int elapsed = unchecked(Environment.TickCount - start);
 				int wait = 1000 / Fps - elapsed;
 				if (wait > 0) Thread.Sleep(wait);
 			}
