@@ -20,9 +20,9 @@ internal static class TransferFolders {
   [DllImport("advapi32.dll")] private static extern uint SetSecurityInfo(SafeFileHandle handle, int type, uint information, IntPtr owner, IntPtr group, IntPtr dacl, IntPtr sacl);
 
   private static SafeFileHandle Open(string path, bool directory, bool inspect = false) {
-    var shared = inspect ? 7U : 3U;
+    var share = inspect ? 7U : 3U;
     var access = inspect ? 0x20000U | 0x80U : 0x02000000U;
-    var handle = CreateFile(path, access, shared, IntPtr.Zero, 3, 0x00200000U | (directory ? 0x02000000U : 0), IntPtr.Zero);
+    var handle = CreateFile(path, access, share, IntPtr.Zero, 3, 0x00200000U | (directory ? 0x02000000U : 0), IntPtr.Zero);
     if (handle.IsInvalid) { handle.Dispose(); throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()); }
     Info info;
     if (!GetFileInformationByHandle(handle, out info) || (info.attributes & 0x400) != 0 ||
